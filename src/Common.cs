@@ -6,12 +6,11 @@ using System.Deployment.Application;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 
 using ZalneVel.GarneVio.Properties;
-
-using StringComparer = System.StringComparer;
 
 #endregion
 
@@ -33,7 +32,7 @@ namespace ZalneVel.GarneVio
 
         #region Fields
 
-        private static System.Reflection.Assembly _thisAssembly;
+        private static Assembly _thisAssembly;
         private static ICollection<string> _uninstallKeys;        
 
         #endregion
@@ -98,7 +97,7 @@ namespace ZalneVel.GarneVio
             }
         }
 
-        private static System.Reflection.Assembly ThisAssembly
+        private static Assembly ThisAssembly
         { get { return _thisAssembly ?? (_thisAssembly = typeof(Common).Assembly); } }
 
         #endregion
@@ -107,7 +106,7 @@ namespace ZalneVel.GarneVio
 
         internal static void ExtractEmbeddedResources()
         {
-            System.Reflection.Assembly assembly = typeof(Common).Assembly;
+            Assembly assembly = typeof(Common).Assembly;
 
             ExtractEmbeddedResource(assembly, "ZalneVel.GarneVio.NativeCOM.dll");
             ExtractEmbeddedResource(assembly, "ZalneVel.GarneVio.NativeCOM64.dll");
@@ -128,7 +127,7 @@ namespace ZalneVel.GarneVio
         /// "ZalneVel.GarneVio.CHDTool.exe". Any failure, including a missing resource and its null
         /// stream, is swallowed, so that file is skipped and the rest are still extracted.
         /// </summary>
-        internal static void ExtractEmbeddedResource(System.Reflection.Assembly assembly, string fileName)
+        internal static void ExtractEmbeddedResource(Assembly assembly, string fileName)
         {
             try
             {
@@ -220,7 +219,7 @@ namespace ZalneVel.GarneVio
 
             DoFirstRun();
 
-            using (FileStream file = System.IO.File.Create(firstRunFilePath))
+            using (FileStream file = File.Create(firstRunFilePath))
             {
                 file.Close();
             }
