@@ -235,8 +235,7 @@ namespace ZalneVel.GarneVio
             // SortedDictionary orders keys by enum value (Web=0, SR2=1, SR1=2, SP=3). Reversing
             // that order checks SP, SR1, SR2, then Web. The first installed edition found wins. If
             // none is found, the stored setting is left unchanged.
-            ApplicationEdition[] reverseInstallerCodesKeys = _installerCodes.Keys.Reverse().ToArray();
-            foreach (ApplicationEdition applicationEdition in reverseInstallerCodesKeys)
+            foreach (ApplicationEdition applicationEdition in _installerCodes.Keys.Reverse())
             {
                 if (IsLegacyMsiInstalled(applicationEdition))
                 {
